@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Drawing.Imaging;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Security;
@@ -12,8 +13,11 @@ internal static class Module1
   [DllImport("{836A108E-76CD-307E-85FB-59637BCACED1}", SetLastError = true, CallingConvention = CallingConvention.StdCall), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity()]
   public static extern int ilGetInteger(uint p0);
 
-  [DllImport("{836A108E-76CD-307E-85FB-59637BCACED1}", SetLastError = true, CallingConvention = CallingConvention.StdCall), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity()]
+  [DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity()]
   public static extern unsafe HINSTANCE__* LoadLibraryA(sbyte* p0);
+
+  [DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity()]
+  public static extern unsafe void* GetProcAddress(HINSTANCE__* p0, sbyte* p1);
 
   [DllImport("{836A108E-76CD-307E-85FB-59637BCACED1}", SetLastError = true, CallingConvention = CallingConvention.StdCall), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity()]
   public static extern unsafe uint ilCopyPixels(uint p0, uint p1, uint p2, uint p3, uint p4, uint p5, uint p6, uint p7, void* p8);
@@ -45,34 +49,47 @@ internal static class Module1
   [SpecialName]
   internal static unsafe DevIL.StringAutoMarshal* StringAutoMarshalConstruct(DevIL.StringAutoMarshal* t, DevIL.StringAutoMarshal* i_Source)
   {
-    *(int*)t = 0;
+    *(IntPtr*)t = IntPtr.Zero;
     return t;
   }
 
   internal static unsafe DevIL.StringAutoMarshal* StringAutoMarshalConstruct(DevIL.StringAutoMarshal* t, string i_strString)
   {
-    *(int*)t = 0;
+    *(IntPtr*)t = IntPtr.Zero;
     IntPtr id = Marshal.StringToHGlobalAnsi(i_strString);
-    *(int*)t = (int)id;
+    *(IntPtr*)t = id;
     return t;
   }
 
   internal static unsafe void StringAutoMarshalDestruct(DevIL.StringAutoMarshal* t)
   {
     // Every instance must be destructed exactly once after construction, or the ANSI copy leaks.
-    IntPtr id = new IntPtr(*(int*)t);
+    IntPtr id = *(IntPtr*)t;
     Marshal.FreeHGlobal(id);
   }
 
   internal static unsafe sbyte* StringAutoMarshalToPointer(DevIL.StringAutoMarshal* t)
   {
-    // The handle is stored as an int, and a non-zero value is the only thing Destruct frees.
-    return (sbyte*)(*(int*)t);
+    // The handle is stored at pointer width, and a non-zero value is the only thing Destruct frees.
+    return (sbyte*)(*(IntPtr*)t);
   }
+}
+
+internal struct HINSTANCE__
+{
+  public int unused;
 }
 
 namespace DevIL
 {
+  /// <summary>
+  /// Holds the ANSI copy of a string handed to native code; see Module1.StringAutoMarshal*.
+  /// </summary>
+  internal struct StringAutoMarshal
+  {
+    private IntPtr m_pString;
+  }
+
   public partial class DevIL
   {
     protected static uint s_iImageID = 0;
@@ -82,6 +99,9 @@ namespace DevIL
     /// This holds codes the wrapper raises itself, checked before the native error state.
     /// </summary>
     protected static DevILErrorCode s_eErrCode = DevILErrorCode.OK;
+    protected static unsafe delegate* unmanaged[Stdcall]<uint, uint, uint, byte> pfnIluScale;
+    protected static unsafe delegate* unmanaged[Stdcall]<uint, uint, void> pfnIluImageParameter;
+    protected static unsafe delegate* unmanaged[Stdcall]<byte> pfnIluFlipImage;
 
     /// <summary>
     /// The ILU entry points start unset and stay that way until that library is loaded.
@@ -97,6 +117,154 @@ namespace DevIL
     {
       // A size of 0×0 with DO_NOT_SCALE keeps the file's own dimensions.
       return DevIL.LoadBitmapAndScale(i_szFileName, 0, 0, DevILScaleFilter.NEAREST, DevILScaleKind.DO_NOT_SCALE);
+    }
+
+    public static unsafe Bitmap LoadBitmapAndScale(string i_szFileName, int i_iWidth, int i_iHeight, DevILScaleFilter i_eFilter, DevILScaleKind i_eKind)
+    {
+      DevIL.BindImage();
+      try
+      {
+        StringAutoMarshal sFileName;
+        Module1.StringAutoMarshalConstruct(&sFileName, i_szFileName);
+        byte bLoaded = Module1.ilLoadImage(Module1.StringAutoMarshalToPointer(&sFileName));
+        Module1.StringAutoMarshalDestruct(&sFileName);
+        if (bLoaded == 0)
+        {
+          return null;
+        }
+        // IL_IMAGE_ORIGIN is IL_ORIGIN_LOWER_LEFT for images whose rows DevIL keeps bottom-up.
+        bool bFlip = Module1.ilGetInteger(0x0DFE) == 0x0601;
+        if ((bFlip || i_eKind != DevILScaleKind.DO_NOT_SCALE) && !DevIL.LoadIlu())
+        {
+          return null;
+        }
+        int iWidth = Module1.ilGetInteger(0x0DE4);
+        int iHeight = Module1.ilGetInteger(0x0DE5);
+        switch (i_eKind)
+        {
+          case DevILScaleKind.WIDTH_AND_HEIGHT:
+            iWidth = i_iWidth;
+            iHeight = i_iHeight;
+            break;
+          case DevILScaleKind.WIDTH_ONLY:
+            iWidth = i_iWidth;
+            break;
+          case DevILScaleKind.HEIGHT_ONLY:
+            iHeight = i_iHeight;
+            break;
+          case DevILScaleKind.KEEPRATIO_USING_WIDTH:
+            iHeight = iHeight * i_iWidth / iWidth;
+            iWidth = i_iWidth;
+            break;
+          case DevILScaleKind.KEEPRATIO_USING_HEIGHT:
+            iWidth = iWidth * i_iHeight / iHeight;
+            iHeight = i_iHeight;
+            break;
+        }
+        if (i_eKind != DevILScaleKind.DO_NOT_SCALE)
+        {
+          DevIL.pfnIluImageParameter(0x2600, (uint)i_eFilter);
+          DevIL.pfnIluScale((uint)iWidth, (uint)iHeight, 1);
+        }
+        if (bFlip)
+        {
+          DevIL.pfnIluFlipImage();
+        }
+        // IL_BGRA and IL_UNSIGNED_BYTE are the byte order of Format32bppArgb.
+        Module1.ilConvertImage(0x80E1, 0x1401);
+        Bitmap bitmap = new Bitmap(iWidth, iHeight, PixelFormat.Format32bppArgb);
+        BitmapData bits = bitmap.LockBits(new Rectangle(0, 0, iWidth, iHeight), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
+        Module1.ilCopyPixels(0, 0, 0, (uint)iWidth, (uint)iHeight, 1, 0x80E1, 0x1401, (void*)bits.Scan0);
+        bitmap.UnlockBits(bits);
+        return bitmap;
+      }
+      finally
+      {
+        DevIL.DeleteImage();
+      }
+    }
+
+    public static unsafe bool SaveBitmap(string i_szFileName, Bitmap i_Bitmap)
+    {
+      if (!DevIL.LoadIlu())
+      {
+        return false;
+      }
+      DevIL.BindImage();
+      BitmapData bits = i_Bitmap.LockBits(new Rectangle(0, 0, i_Bitmap.Width, i_Bitmap.Height), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
+      try
+      {
+        // ilTexImage copies the pixels and marks them bottom-up, so the copy is flipped, not the Bitmap.
+        Module1.ilTexImage((uint)bits.Width, (uint)bits.Height, 1, 4, 0x80E1, 0x1401, (void*)bits.Scan0);
+        DevIL.pfnIluFlipImage();
+        StringAutoMarshal sFileName;
+        Module1.StringAutoMarshalConstruct(&sFileName, i_szFileName);
+        byte bSaved = Module1.ilSaveImage(Module1.StringAutoMarshalToPointer(&sFileName));
+        Module1.StringAutoMarshalDestruct(&sFileName);
+        return bSaved != 0;
+      }
+      finally
+      {
+        i_Bitmap.UnlockBits(bits);
+        DevIL.DeleteImage();
+      }
+    }
+
+    protected static unsafe void BindImage()
+    {
+      if (!DevIL.s_bInitDone)
+      {
+        Module1.ilInit();
+        DevIL.s_bInitDone = true;
+      }
+      fixed (uint* pImageID = &DevIL.s_iImageID)
+      {
+        Module1.ilGenImages(1, pImageID);
+      }
+      Module1.ilBindImage(DevIL.s_iImageID);
+    }
+
+    protected static unsafe void DeleteImage()
+    {
+      fixed (uint* pImageID = &DevIL.s_iImageID)
+      {
+        Module1.ilDeleteImages(1, pImageID);
+      }
+    }
+
+    /// <summary>
+    /// Loads ILU on first need; when it can't be loaded, ILU_DLL_NOT_FOUND is stored and false returned.
+    /// </summary>
+    protected static unsafe bool LoadIlu()
+    {
+      if (!DevIL.s_bIluLoaded)
+      {
+        StringAutoMarshal sLibName;
+        Module1.StringAutoMarshalConstruct(&sLibName, "ILU.dll");
+        HINSTANCE__* hIlu = Module1.LoadLibraryA(Module1.StringAutoMarshalToPointer(&sLibName));
+        Module1.StringAutoMarshalDestruct(&sLibName);
+        if (hIlu != null)
+        {
+          DevIL.pfnIluScale = (delegate* unmanaged[Stdcall]<uint, uint, uint, byte>)DevIL.GetIluProc(hIlu, "iluScale");
+          DevIL.pfnIluImageParameter = (delegate* unmanaged[Stdcall]<uint, uint, void>)DevIL.GetIluProc(hIlu, "iluImageParameter");
+          DevIL.pfnIluFlipImage = (delegate* unmanaged[Stdcall]<byte>)DevIL.GetIluProc(hIlu, "iluFlipImage");
+          DevIL.s_bIluLoaded = DevIL.pfnIluScale != null && DevIL.pfnIluImageParameter != null && DevIL.pfnIluFlipImage != null;
+        }
+        if (!DevIL.s_bIluLoaded)
+        {
+          DevIL.s_eErrCode = DevILErrorCode.ILU_DLL_NOT_FOUND;
+        }
+      }
+      return DevIL.s_bIluLoaded;
+    }
+
+    private static unsafe void* GetIluProc(HINSTANCE__* i_hIlu, string i_szProcName)
+    {
+      StringAutoMarshal sProcName;
+      Module1.StringAutoMarshalConstruct(&sProcName, i_szProcName);
+      void* pfnProc = Module1.GetProcAddress(i_hIlu, Module1.StringAutoMarshalToPointer(&sProcName));
+      Module1.StringAutoMarshalDestruct(&sProcName);
+      return pfnProc;
     }
 
     /// <summary>
