@@ -7,10 +7,10 @@ using System.Security;
 
 internal static class Module1
 {
-  [DllImport("{836A108E-76CD-307E-85FB-59637BCACED1}", SetLastError = true, CallingConvention = CallingConvention.StdCall), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity()]
+  [DllImport("libIL.so.1", SetLastError = true, CallingConvention = CallingConvention.StdCall), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity()]
   public static extern unsafe byte ilTexImage(uint p0, uint p1, uint p2, byte p3, uint p4, uint p5, void* p6);
 
-  [DllImport("{836A108E-76CD-307E-85FB-59637BCACED1}", SetLastError = true, CallingConvention = CallingConvention.StdCall), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity()]
+  [DllImport("libIL.so.1", SetLastError = true, CallingConvention = CallingConvention.StdCall), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity()]
   public static extern int ilGetInteger(uint p0);
 
   [DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity()]
@@ -19,31 +19,31 @@ internal static class Module1
   [DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity()]
   public static extern unsafe void* GetProcAddress(HINSTANCE__* p0, sbyte* p1);
 
-  [DllImport("{836A108E-76CD-307E-85FB-59637BCACED1}", SetLastError = true, CallingConvention = CallingConvention.StdCall), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity()]
+  [DllImport("libIL.so.1", SetLastError = true, CallingConvention = CallingConvention.StdCall), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity()]
   public static extern unsafe uint ilCopyPixels(uint p0, uint p1, uint p2, uint p3, uint p4, uint p5, uint p6, uint p7, void* p8);
 
-  [DllImport("{836A108E-76CD-307E-85FB-59637BCACED1}", SetLastError = true, CallingConvention = CallingConvention.StdCall), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity()]
+  [DllImport("libIL.so.1", SetLastError = true, CallingConvention = CallingConvention.StdCall), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity()]
   public static extern void ilInit();
 
-  [DllImport("{836A108E-76CD-307E-85FB-59637BCACED1}", SetLastError = true, CallingConvention = CallingConvention.StdCall), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity()]
+  [DllImport("libIL.so.1", SetLastError = true, CallingConvention = CallingConvention.StdCall), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity()]
   public static extern unsafe void ilDeleteImages(int p0, uint* p1);
 
-  [DllImport("{836A108E-76CD-307E-85FB-59637BCACED1}", SetLastError = true, CallingConvention = CallingConvention.StdCall), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity()]
+  [DllImport("libIL.so.1", SetLastError = true, CallingConvention = CallingConvention.StdCall), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity()]
   public static extern unsafe byte ilLoadImage(sbyte* p0);
 
-  [DllImport("{836A108E-76CD-307E-85FB-59637BCACED1}", SetLastError = true, CallingConvention = CallingConvention.StdCall), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity()]
+  [DllImport("libIL.so.1", SetLastError = true, CallingConvention = CallingConvention.StdCall), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity()]
   public static extern uint ilGetError();
 
-  [DllImport("{836A108E-76CD-307E-85FB-59637BCACED1}", SetLastError = true, CallingConvention = CallingConvention.StdCall), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity()]
+  [DllImport("libIL.so.1", SetLastError = true, CallingConvention = CallingConvention.StdCall), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity()]
   public static extern byte ilConvertImage(uint p0, uint p1);
 
-  [DllImport("{836A108E-76CD-307E-85FB-59637BCACED1}", SetLastError = true, CallingConvention = CallingConvention.StdCall), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity()]
+  [DllImport("libIL.so.1", SetLastError = true, CallingConvention = CallingConvention.StdCall), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity()]
   public static extern void ilBindImage(uint p0);
 
-  [DllImport("{836A108E-76CD-307E-85FB-59637BCACED1}", SetLastError = true, CallingConvention = CallingConvention.StdCall), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity()]
+  [DllImport("libIL.so.1", SetLastError = true, CallingConvention = CallingConvention.StdCall), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity()]
   public static extern unsafe void ilGenImages(int p0, uint* p1);
 
-  [DllImport("{836A108E-76CD-307E-85FB-59637BCACED1}", SetLastError = true, CallingConvention = CallingConvention.StdCall), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity()]
+  [DllImport("libIL.so.1", SetLastError = true, CallingConvention = CallingConvention.StdCall), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity()]
   public static extern unsafe byte ilSaveImage(sbyte* p0);
 
   [SpecialName]
