@@ -8,43 +8,43 @@ using System.Security;
 internal static class Module1
 {
   [DllImport("libIL.so.1", SetLastError = true, CallingConvention = CallingConvention.StdCall), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity()]
-  public static extern unsafe byte ilTexImage(uint p0, uint p1, uint p2, byte p3, uint p4, uint p5, void* p6);
+  public static extern unsafe byte ilTexImage(uint i_iWidth, uint i_iHeight, uint i_iDepth, byte i_bNumChannels, uint i_iFormat, uint i_iType, void* i_pData);
 
   [DllImport("libIL.so.1", SetLastError = true, CallingConvention = CallingConvention.StdCall), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity()]
-  public static extern int ilGetInteger(uint p0);
+  public static extern int ilGetInteger(uint i_iMode);
 
   [DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity()]
-  public static extern unsafe HINSTANCE__* LoadLibraryA(sbyte* p0);
+  public static extern unsafe HINSTANCE__* LoadLibraryA(sbyte* i_szLibFileName);
 
   [DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity()]
-  public static extern unsafe void* GetProcAddress(HINSTANCE__* p0, sbyte* p1);
+  public static extern unsafe void* GetProcAddress(HINSTANCE__* i_hModule, sbyte* i_szProcName);
 
   [DllImport("libIL.so.1", SetLastError = true, CallingConvention = CallingConvention.StdCall), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity()]
-  public static extern unsafe uint ilCopyPixels(uint p0, uint p1, uint p2, uint p3, uint p4, uint p5, uint p6, uint p7, void* p8);
+  public static extern unsafe uint ilCopyPixels(uint i_iXOff, uint i_iYOff, uint i_iZOff, uint i_iWidth, uint i_iHeight, uint i_iDepth, uint i_iFormat, uint i_iType, void* i_pData);
 
   [DllImport("libIL.so.1", SetLastError = true, CallingConvention = CallingConvention.StdCall), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity()]
   public static extern void ilInit();
 
   [DllImport("libIL.so.1", SetLastError = true, CallingConvention = CallingConvention.StdCall), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity()]
-  public static extern unsafe void ilDeleteImages(int p0, uint* p1);
+  public static extern unsafe void ilDeleteImages(int i_iNum, uint* i_pImages);
 
   [DllImport("libIL.so.1", SetLastError = true, CallingConvention = CallingConvention.StdCall), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity()]
-  public static extern unsafe byte ilLoadImage(sbyte* p0);
+  public static extern unsafe byte ilLoadImage(sbyte* i_szFileName);
 
   [DllImport("libIL.so.1", SetLastError = true, CallingConvention = CallingConvention.StdCall), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity()]
   public static extern uint ilGetError();
 
   [DllImport("libIL.so.1", SetLastError = true, CallingConvention = CallingConvention.StdCall), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity()]
-  public static extern byte ilConvertImage(uint p0, uint p1);
+  public static extern byte ilConvertImage(uint i_iDestFormat, uint i_iDestType);
 
   [DllImport("libIL.so.1", SetLastError = true, CallingConvention = CallingConvention.StdCall), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity()]
-  public static extern void ilBindImage(uint p0);
+  public static extern void ilBindImage(uint i_iImage);
 
   [DllImport("libIL.so.1", SetLastError = true, CallingConvention = CallingConvention.StdCall), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity()]
-  public static extern unsafe void ilGenImages(int p0, uint* p1);
+  public static extern unsafe void ilGenImages(int i_iNum, uint* i_pImages);
 
   [DllImport("libIL.so.1", SetLastError = true, CallingConvention = CallingConvention.StdCall), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity()]
-  public static extern unsafe byte ilSaveImage(sbyte* p0);
+  public static extern unsafe byte ilSaveImage(sbyte* i_szFileName);
 
   [SpecialName]
   internal static unsafe DevIL.StringAutoMarshal* StringAutoMarshalConstruct(DevIL.StringAutoMarshal* t, DevIL.StringAutoMarshal* i_Source)
