@@ -55,17 +55,14 @@ internal static class Module1
 
   internal static unsafe DevIL.StringAutoMarshal* StringAutoMarshalConstruct(DevIL.StringAutoMarshal* t, string i_strString)
   {
-    *(IntPtr*)t = IntPtr.Zero;
-    IntPtr id = Marshal.StringToHGlobalAnsi(i_strString);
-    *(IntPtr*)t = id;
+    *(IntPtr*)t = Marshal.StringToHGlobalAnsi(i_strString);
     return t;
   }
 
   internal static unsafe void StringAutoMarshalDestruct(DevIL.StringAutoMarshal* t)
   {
     // Every instance must be destructed exactly once after construction, or the ANSI copy leaks.
-    IntPtr id = *(IntPtr*)t;
-    Marshal.FreeHGlobal(id);
+    Marshal.FreeHGlobal(*(IntPtr*)t);
   }
 
   internal static unsafe sbyte* StringAutoMarshalToPointer(DevIL.StringAutoMarshal* t)
@@ -281,8 +278,7 @@ namespace DevIL
       }
       // The native code is cast straight to the enum, so the enum values must keep matching the
       // library's numbers; a code not listed still comes back as its raw number.
-      int iError = (int)Module1.ilGetError();
-      return (DevILErrorCode)iError;
+      return (DevILErrorCode)Module1.ilGetError();
     }
   }
 
